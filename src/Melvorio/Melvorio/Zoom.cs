@@ -101,7 +101,7 @@ namespace Spyglass
         {
             var w = h != null ? h.GetCurrentWeapon() : null;
             return w != null && w.m_shared != null &&
-                w.m_shared.m_name == "$melvorio_spyglass";
+                w.m_shared.m_name == SpyglassItem.ItemName;
         }
 
         public static void Update()
@@ -193,7 +193,7 @@ namespace Spyglass
             _messageAt = 0f;
 
             ((Character)Player.m_localPlayer).Message(MessageHud.MessageType.TopLeft,
-                Melvorio.Shared.Translations.T("melvorio_spyglass_magnification", _magnification.ToString("0.#")));
+                Nick.Shared.Translations.T("melvorio_spyglass_magnification", _magnification.ToString("0.#")));
         }
 
         private static readonly int UpKey =
@@ -341,7 +341,7 @@ namespace Spyglass
             if (!FindTarget(new Ray(cam.transform.position, cam.transform.forward),
                     me, Plugin.PingRange.Value, out var point))
             {
-                ((Character)me).Message(MessageHud.MessageType.TopLeft, Melvorio.Shared.Translations.T("melvorio_spyglass_noping"));
+                ((Character)me).Message(MessageHud.MessageType.TopLeft, Nick.Shared.Translations.T("melvorio_spyglass_noping"));
                 return;
             }
 
@@ -411,7 +411,7 @@ namespace Spyglass
         {
             var item = h != null ? h.GetCurrentWeapon() : null;
             if (item == null || item.m_shared == null
-                || item.m_shared.m_name != "$melvorio_spyglass"
+                || item.m_shared.m_name != SpyglassItem.ItemName
                 || !item.m_shared.m_useDurability)
                 return null;
             return item;
@@ -570,7 +570,7 @@ namespace Spyglass
                 {
                     if (!_brokenShown)
                         ((Character)__instance).Message(
-                            MessageHud.MessageType.Center, Melvorio.Shared.Translations.T("melvorio_spyglass_broken"));
+                            MessageHud.MessageType.Center, Nick.Shared.Translations.T("melvorio_spyglass_broken"));
                     _brokenShown = true;
                     want = false;
                 }
