@@ -16,7 +16,8 @@ namespace Tests
         public void Block_raises_the_spyglass_to_the_eye_and_letting_go_lowers_it()
         {
             using var game = new Game();
-            var printed = game.Run("equip", "hold Block", "frames 50", "print");
+            Assert.Contains("controls: attack True", game.Run("hold Attack", "frames 1", "print"));
+            var printed = game.Run("equip", "hold Block", "frames 50", "print", "let Attack");
             Assert.Contains("camera: fov 18.10 (sky 18.10)", printed);
             Assert.Contains("at the eyes", printed);
             Assert.Contains("view: fog 0.0020, LOD bias 4.50", printed);

@@ -49,7 +49,6 @@ namespace BepInEx.Configuration
         public Type ValueType { get; }
 
         public abstract object Clamp(object value);
-        public abstract bool IsValid(object value);
         public abstract string ToDescriptionString();
     }
 
@@ -72,28 +71,8 @@ namespace BepInEx.Configuration
             return value;
         }
 
-        public override bool IsValid(object value) => MinValue.CompareTo(value) <= 0 && MaxValue.CompareTo(value) >= 0;
-
         public override string ToDescriptionString() => string.Format(CultureInfo.InvariantCulture,
             "# Acceptable value range: From {0} to {1}", MinValue, MaxValue);
-    }
-
-    public class AcceptableValueList<T> : AcceptableValueBase where T : IEquatable<T>
-    {
-        public AcceptableValueList(params T[] acceptableValues) : base(typeof(T))
-        {
-            if (acceptableValues == null || acceptableValues.Length == 0) throw new ArgumentException("At least one acceptable value is needed");
-            AcceptableValues = acceptableValues;
-        }
-
-        public virtual T[] AcceptableValues { get; }
-
-        public override object Clamp(object value) => IsValid(value) ? value : AcceptableValues[0];
-
-        public override bool IsValid(object value) => value is T v && AcceptableValues.Any(x => x.Equals(v));
-
-        public override string ToDescriptionString() => "# Acceptable values: "
-            + string.Join(", ", AcceptableValues.Select(x => TomlTypeConverter.ConvertToString(x, typeof(T))).ToArray());
     }
 
     public abstract class ConfigEntryBase

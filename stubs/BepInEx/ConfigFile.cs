@@ -38,10 +38,7 @@ namespace BepInEx.Configuration
 
         public string ConfigFilePath { get; }
         public bool SaveOnConfigSet { get; set; } = true;
-        public ICollection<ConfigDefinition> Keys => _entries.Keys;
-        public int Count => _entries.Count;
         public ConfigEntryBase this[ConfigDefinition key] => _entries[key];
-        public ConfigEntryBase this[string section, string key] => _entries[new ConfigDefinition(section, key)];
         public bool ContainsKey(ConfigDefinition key) => _entries.ContainsKey(key);
 
         public event EventHandler<SettingChangedEventArgs> SettingChanged;

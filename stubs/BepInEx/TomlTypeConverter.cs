@@ -33,9 +33,5 @@ namespace BepInEx.Configuration
             if (type == typeof(float) || type == typeof(double) || type == typeof(decimal)) value = value.Replace(',', '.');
             return Convert.ChangeType(value, type, CultureInfo.InvariantCulture);
         }
-
-        public static string ConvertToString<T>(T value) => ConvertToString(value, typeof(T));
-
-        public static T ConvertToValue<T>(string value) => (T)ConvertToValue(value, typeof(T));
     }
 }

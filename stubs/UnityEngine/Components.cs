@@ -37,12 +37,8 @@ namespace UnityEngine
 
         public GameObject gameObject => go;
         public Transform transform => go.transform;
-        public string tag { get => go.tag; set => go.tag = value; }
 
-        public bool CompareTag(string tag) => go.tag == tag;
         public T GetComponent<T>() => go.GetComponent<T>();
-        public Component GetComponent(Type type) => go.GetComponent(type);
-        public T[] GetComponents<T>() => go.GetComponents<T>();
         public T GetComponentInChildren<T>(bool includeInactive = false) => go.GetComponentInChildren<T>(includeInactive);
         public T[] GetComponentsInChildren<T>(bool includeInactive = false) => go.GetComponentsInChildren<T>(includeInactive);
         public T GetComponentInParent<T>(bool includeInactive = false) => go.GetComponentInParent<T>(includeInactive);
@@ -59,7 +55,6 @@ namespace UnityEngine
     public class Behaviour : Component
     {
         public bool enabled { get; set; } = true;
-        public bool isActiveAndEnabled => enabled && gameObject.activeInHierarchy;
     }
 
     public class MonoBehaviour : Behaviour
@@ -82,8 +77,6 @@ namespace UnityEngine
     public sealed class Camera : Behaviour
     {
         public float fieldOfView { get; set; } = 60f;
-        public float nearClipPlane { get; set; } = 0.3f;
-        public float farClipPlane { get; set; } = 1000f;
 
         public static Camera main
         {
@@ -124,7 +117,6 @@ namespace UnityEngine
         private Vector3[] _ikPosition = new Vector3[4], _hintPosition = new Vector3[4];
         private float[] _ikPositionWeight = new float[4], _ikRotationWeight = new float[4], _hintWeight = new float[4];
         public float lookAtWeight;
-        public Vector3 lookAtPosition;
 
         public Transform GetBoneTransform(HumanBodyBones humanBoneId) => _bones[(int)humanBoneId];
 
@@ -157,12 +149,10 @@ namespace UnityEngine
         public void SetIKPositionWeight(AvatarIKGoal goal, float value) => _ikPositionWeight[(int)goal] = value;
         public float GetIKPositionWeight(AvatarIKGoal goal) => _ikPositionWeight[(int)goal];
         public void SetIKRotationWeight(AvatarIKGoal goal, float value) => _ikRotationWeight[(int)goal] = value;
-        public float GetIKRotationWeight(AvatarIKGoal goal) => _ikRotationWeight[(int)goal];
         public void SetIKHintPosition(AvatarIKHint hint, Vector3 hintPosition) => _hintPosition[(int)hint] = hintPosition;
         public Vector3 GetIKHintPosition(AvatarIKHint hint) => _hintPosition[(int)hint];
         public void SetIKHintPositionWeight(AvatarIKHint hint, float value) => _hintWeight[(int)hint] = value;
         public float GetIKHintPositionWeight(AvatarIKHint hint) => _hintWeight[(int)hint];
-        public void SetLookAtPosition(Vector3 lookAtPosition) => this.lookAtPosition = lookAtPosition;
 
         public void SetLookAtWeight(float weight, float bodyWeight = 0f, float headWeight = 1f, float eyesWeight = 0f, float clampWeight = 0.5f) =>
             lookAtWeight = weight;
@@ -182,35 +172,19 @@ namespace UnityEngine
 
     public sealed class CapsuleCollider : Collider
     {
-        public Vector3 center { get; set; }
-        public float radius { get; set; } = 0.5f;
-        public float height { get; set; } = 2f;
-        public int direction { get; set; } = 1;
     }
 
     public sealed class SphereCollider : Collider
     {
-        public Vector3 center { get; set; }
-        public float radius { get; set; } = 0.5f;
     }
 
     public sealed class MeshCollider : Collider
     {
-        public Mesh sharedMesh { get; set; }
-        public bool convex { get; set; }
-    }
-
-    public sealed class Rigidbody : Component
-    {
-        public bool isKinematic { get; set; }
-        public bool useGravity { get; set; } = true;
-        public Vector3 velocity { get; set; }
     }
 
     public class Renderer : Component
     {
         private Material[] _materials = new Material[0];
-        [NonSerialized] private bool _own;
 
         public bool enabled { get; set; } = true;
 
@@ -223,30 +197,6 @@ namespace UnityEngine
                 _materials[0] = value;
             }
         }
-
-        public Material[] sharedMaterials { get => (Material[])_materials.Clone(); set => _materials = (Material[])value.Clone(); }
-
-        // As in Unity, reading material(s) gives this renderer its own copies the first time.
-        public Material material { get => materials.Length > 0 ? _materials[0] : null; set => sharedMaterial = value; }
-
-        public Material[] materials
-        {
-            get
-            {
-                if (!_own)
-                {
-                    for (var i = 0; i < _materials.Length; i++)
-                    {
-                        if (_materials[i] != null) _materials[i] = new Material(_materials[i]) { name = _materials[i].name + " (Instance)" };
-                    }
-
-                    _own = true;
-                }
-
-                return (Material[])_materials.Clone();
-            }
-            set => sharedMaterials = value;
-        }
     }
 
     public sealed class MeshRenderer : Renderer
@@ -255,14 +205,11 @@ namespace UnityEngine
 
     public sealed class SkinnedMeshRenderer : Renderer
     {
-        public Mesh sharedMesh { get; set; }
-        public Transform[] bones { get; set; } = new Transform[0];
     }
 
     public sealed class MeshFilter : Component
     {
         public Mesh sharedMesh { get; set; }
-        public Mesh mesh { get => sharedMesh; set => sharedMesh = value; }
     }
 
     public sealed class Mesh : Object
@@ -271,6 +218,5 @@ namespace UnityEngine
 
     public sealed class LODGroup : Component
     {
-        public bool enabled { get; set; } = true;
     }
 }

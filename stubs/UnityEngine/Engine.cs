@@ -147,8 +147,6 @@ namespace UnityEngine
 
         public static bool GetKeyDown(KeyCode key) => Pressed.Contains(key);
 
-        public static bool GetKey(KeyCode key) => Pressed.Contains(key);
-
         public static void PressKey(KeyCode key) => Pressed.Add(key); // host: down (and held) for the next frame
 
         public static void TurnWheel(float notches) => mouseScrollDelta += new Vector2(0f, notches); // host: for the next frame

@@ -31,13 +31,10 @@ namespace UnityEngine
         }
 
         public Transform transform => (Transform)comps[0];
-        public GameObject gameObject => this;
         public int layer { get; set; }
         public string tag { get; set; } = "Untagged";
         public bool activeSelf => self;
         public bool activeInHierarchy => self && ((object)transform.parentT == null || transform.parentT.gameObject.activeInHierarchy);
-
-        public bool CompareTag(string tag) => this.tag == tag;
 
         public void SetActive(bool value)
         {
@@ -72,10 +69,6 @@ namespace UnityEngine
 
             return default;
         }
-
-        public Component GetComponent(Type type) => comps.FirstOrDefault(type.IsInstanceOfType);
-
-        public T[] GetComponents<T>() => comps.OfType<T>().ToArray();
 
         public T GetComponentInChildren<T>(bool includeInactive = false) => GetComponentsInChildren<T>(includeInactive).FirstOrDefault();
 

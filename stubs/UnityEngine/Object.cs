@@ -103,25 +103,9 @@ namespace UnityEngine
             ? (object)c.gameObject != null && c.gameObject.activeInHierarchy
             : !(o is GameObject g) || g.activeInHierarchy;
 
-        public static Object Instantiate(Object original) => Clone(original, null, false, null);
-
-        public static Object Instantiate(Object original, Transform parent) => Clone(original, parent, false, null);
-
-        public static Object Instantiate(Object original, Vector3 position, Quaternion rotation) =>
-            Clone(original, null, false, (position, rotation));
-
         public static T Instantiate<T>(T original) where T : Object => (T)Clone(original, null, false, null);
 
         public static T Instantiate<T>(T original, Transform parent) where T : Object => (T)Clone(original, parent, false, null);
-
-        public static T Instantiate<T>(T original, Transform parent, bool worldPositionStays) where T : Object =>
-            (T)Clone(original, parent, worldPositionStays, null);
-
-        public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation) where T : Object =>
-            (T)Clone(original, null, false, (position, rotation));
-
-        public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation, Transform parent) where T : Object =>
-            (T)Clone(original, parent, false, (position, rotation));
 
         // Copies the way Unity serialises: see Fields and Value below.
         private static Object Clone(Object original, Transform parent, bool worldPositionStays, (Vector3, Quaternion)? place)

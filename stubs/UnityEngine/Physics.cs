@@ -12,13 +12,11 @@ namespace UnityEngine
         public Vector3 normal { get; set; }
         public float distance { get; set; }
         public Collider collider { get; set; }
-        public Transform transform => collider != null ? collider.transform : null;
     }
 
     public struct LayerMask
     {
         private static readonly string[] Names = new string[32];
-        private int _mask;
 
         static LayerMask()
         {
@@ -32,14 +30,7 @@ namespace UnityEngine
             foreach (var (layer, name) in table) Names[layer] = name;
         }
 
-        public int value { get => _mask; set => _mask = value; }
-
-        public static implicit operator int(LayerMask mask) => mask._mask;
-        public static implicit operator LayerMask(int mask) => new LayerMask { _mask = mask };
-
         public static int NameToLayer(string layerName) => Array.IndexOf(Names, layerName);
-
-        public static string LayerToName(int layer) => layer >= 0 && layer < 32 ? Names[layer] ?? "" : "";
 
         public static int GetMask(params string[] layerNames)
         {
@@ -71,29 +62,6 @@ namespace UnityEngine
 
             return hits.ToArray();
         }
-
-        public static RaycastHit[] RaycastAll(Vector3 origin, Vector3 direction, float maxDistance = Mathf.Infinity, int layerMask = -1,
-            QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) =>
-            RaycastAll(new Ray(origin, direction), maxDistance, layerMask, queryTriggerInteraction);
-
-        public static bool Raycast(Ray ray, out RaycastHit hitInfo, float maxDistance = Mathf.Infinity, int layerMask = -1,
-            QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
-        {
-            hitInfo = default;
-            var found = false;
-            foreach (var hit in RaycastAll(ray, maxDistance, layerMask, queryTriggerInteraction))
-            {
-                if (found && hit.distance >= hitInfo.distance) continue;
-                hitInfo = hit;
-                found = true;
-            }
-
-            return found;
-        }
-
-        public static bool Raycast(Vector3 origin, Vector3 direction, out RaycastHit hitInfo, float maxDistance = Mathf.Infinity,
-            int layerMask = -1, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) =>
-            Raycast(new Ray(origin, direction), out hitInfo, maxDistance, layerMask, queryTriggerInteraction);
 
         // Slab test in the box's local space (scaled, so the ray parameter stays the world distance).
         private static bool Hit(BoxCollider box, Ray ray, float maxDistance, out RaycastHit hit)

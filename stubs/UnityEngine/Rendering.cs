@@ -65,12 +65,6 @@ namespace UnityEngine
 
         public Color32[] GetPixels32(int miplevel = 0) => (Color32[])_pixels.Clone();
 
-        public void SetPixel(int x, int y, Color color) => _pixels[Index(x, y)] = color;
-
-        public Color GetPixel(int x, int y) => _pixels[Index(x, y)];
-
-        private int Index(int x, int y) => Mathf.Clamp(y, 0, h - 1) * w + Mathf.Clamp(x, 0, w - 1);
-
         public void Apply(bool updateMipmaps = true, bool makeNoLongerReadable = false)
         {
         }
@@ -123,13 +117,11 @@ namespace UnityEngine
 
         public Shader shader { get; set; }
         public Color color { get => GetColor("_Color"); set => SetColor("_Color", value); }
-        public Texture mainTexture { get => GetTexture("_MainTex"); set => SetTexture("_MainTex", value); }
 
         public bool HasProperty(string name) => _properties.ContainsKey(name);
         public void SetColor(string name, Color value) => _properties[name] = value;
         public Color GetColor(string name) => _properties.TryGetValue(name, out var v) && v is Color c ? c : default;
         public void SetTexture(string name, Texture value) => _properties[name] = value;
-        public Texture GetTexture(string name) => _properties.TryGetValue(name, out var v) ? v as Texture : null;
     }
 
     public sealed class Canvas : Behaviour

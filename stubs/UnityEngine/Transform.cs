@@ -17,19 +17,8 @@ namespace UnityEngine
         public Vector3 localPosition { get => _localPosition; set => _localPosition = value; }
         public Quaternion localRotation { get => _localRotation; set => _localRotation = value; }
         public Vector3 localScale { get => _localScale; set => _localScale = value; }
-        public Vector3 localEulerAngles { get => _localRotation.eulerAngles; set => _localRotation = Quaternion.Euler(value); }
 
         public Transform parent { get => parentT; set => SetParent(value); }
-
-        public Transform root
-        {
-            get
-            {
-                var t = this;
-                while ((object)t.parentT != null) t = t.parentT;
-                return t;
-            }
-        }
 
         public int childCount => kids.Count;
 
@@ -55,7 +44,6 @@ namespace UnityEngine
 
         public Vector3 forward { get => rotation * Vector3.forward; set => rotation = Quaternion.LookRotation(value); }
         public Vector3 right => rotation * Vector3.right;
-        public Vector3 up => rotation * Vector3.up;
 
         public void SetPositionAndRotation(Vector3 position, Quaternion rotation)
         {
@@ -67,20 +55,6 @@ namespace UnityEngine
 
         public Vector3 InverseTransformPoint(Vector3 position) =>
             Divide(Quaternion.Inverse(rotation) * (position - this.position), lossyScale);
-
-        public Vector3 TransformDirection(Vector3 direction) => rotation * direction;
-
-        public Vector3 InverseTransformDirection(Vector3 direction) => Quaternion.Inverse(rotation) * direction;
-
-        public void LookAt(Transform target) => LookAt(target.position, Vector3.up);
-
-        public void LookAt(Vector3 worldPosition) => LookAt(worldPosition, Vector3.up);
-
-        public void LookAt(Vector3 worldPosition, Vector3 worldUp)
-        {
-            var direction = worldPosition - position;
-            if (direction.sqrMagnitude > 1e-12f) rotation = Quaternion.LookRotation(direction, worldUp);
-        }
 
         public void SetParent(Transform parent) => SetParent(parent, true);
 
@@ -124,18 +98,12 @@ namespace UnityEngine
             return t;
         }
 
-        public int GetSiblingIndex() => (object)parentT == null ? 0 : parentT.kids.IndexOf(this);
-
         public void SetSiblingIndex(int index)
         {
             if ((object)parentT == null) return;
             parentT.kids.Remove(this);
             parentT.kids.Insert(Mathf.Clamp(index, 0, parentT.kids.Count), this);
         }
-
-        public void SetAsFirstSibling() => SetSiblingIndex(0);
-
-        public void SetAsLastSibling() => SetSiblingIndex(int.MaxValue);
 
         internal static Vector3 Divide(Vector3 v, Vector3 s) =>
             new Vector3(s.x == 0f ? 0f : v.x / s.x, s.y == 0f ? 0f : v.y / s.y, s.z == 0f ? 0f : v.z / s.z);
@@ -147,6 +115,5 @@ namespace UnityEngine
         public Vector2 anchorMax { get; set; } = new Vector2(0.5f, 0.5f);
         public Vector2 anchoredPosition { get; set; }
         public Vector2 sizeDelta { get; set; } = new Vector2(100f, 100f);
-        public Vector2 pivot { get; set; } = new Vector2(0.5f, 0.5f);
     }
 }

@@ -14,11 +14,5 @@ namespace UnityEngine.UI
     public class RawImage : MaskableGraphic
     {
         public Texture texture { get; set; }
-        public Rect uvRect { get; set; } = new Rect(0f, 0f, 1f, 1f);
-    }
-
-    public class Image : MaskableGraphic
-    {
-        public Sprite sprite { get; set; }
     }
 }

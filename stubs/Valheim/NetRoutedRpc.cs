@@ -25,10 +25,6 @@ public class ZRoutedRpc
     public void Register<T>(string name, Action<long, T> f) =>
         m_functions[name.GetStableHashCode()] = (sender, args) => f(sender, (T)args[0]);
 
-    // To everybody (0).
-    public void InvokeRoutedRPC(string methodName, params object[] parameters) =>
-        InvokeRoutedRPC(0L, methodName, parameters);
-
     public void InvokeRoutedRPC(long targetPeerID, string methodName, params object[] parameters)
     {
         var args = new ZPackage();

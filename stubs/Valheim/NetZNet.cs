@@ -109,8 +109,6 @@ public partial class ZNet : MonoBehaviour
 
     public bool LocalPlayerIsAdminOrHost() => m_isServer || m_localAdmin;
 
-    public long GetUID() => m_uid;
-
     private void Update()
     {
         while (m_listener != null && m_listener.Pending())

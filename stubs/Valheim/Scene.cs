@@ -100,12 +100,6 @@ public class ObjectDB : MonoBehaviour
     {
         return m_itemByHash.TryGetValue(hash, out GameObject item) && item != null ? item : null;
     }
-
-    public Recipe GetRecipe(ItemDrop.ItemData item)
-    {
-        return m_recipes.Find(r => r != null && r.m_item != null && item != null &&
-            r.m_item.m_itemData.m_shared.m_name == item.m_shared.m_name);
-    }
 }
 
 public class ZNetView : MonoBehaviour
