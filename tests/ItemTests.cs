@@ -87,6 +87,7 @@ namespace Tests
             var old = ZNetScene.instance.GetPrefab("nick_spyglass");
             var printed = game.Run("equip", "reload", "hold Block", "frames 30", "print");
             Assert.Contains("held: Spyglass (nick_spyglass)", printed);
+            Assert.Contains("camera: fov 18.10 (sky 18.10)", printed);
             Assert.Contains("at the eyes", printed);
             var now = ObjectDB.instance.m_items.Where(i => i.name == "nick_spyglass").ToList();
             Assert.Single(now);

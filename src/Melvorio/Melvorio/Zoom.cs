@@ -125,6 +125,10 @@ namespace Spyglass
             Others();
             Ping();
 
+            // Raised before the first update (the mod reloaded with block held).
+            if (_magnification == 0f)
+                _magnification = Plugin.StartMagnification.Value;
+
             if (!_raised)
             {
                 // Resets once per engagement, so a range change made in the
