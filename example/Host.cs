@@ -28,7 +28,6 @@ namespace Example
         public Host(Options options)
         {
             Options = options;
-            Directory.CreateDirectory(Paths.ConfigPath);
             _manager = new GameObject("BepInEx_Manager");
             if (!options.Vanilla)
             {

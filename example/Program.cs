@@ -30,10 +30,6 @@ namespace Example
                     default: throw new ArgumentException("unknown option " + args[i]);
                 }
             }
-            if (options.Server && options.Id == "player")
-            {
-                options.Id = "server";
-            }
             return options;
         }
     }

@@ -133,7 +133,7 @@ namespace Spyglass
             {
                 // Resets once per engagement, so a range change made in the
                 // config does not land until the zoom is down.
-                if (_magnification == 0f || _blend <= 0f)
+                if (_blend <= 0f)
                     _magnification = Plugin.StartMagnification.Value;
                 return;
             }
