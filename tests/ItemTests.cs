@@ -54,6 +54,10 @@ namespace Tests
         [Fact]
         public void Crafting_settings_apply_at_once_and_a_mistake_keeps_the_last_good_one()
         {
+            using (var mistaken = new Game("[4 - Crafting]\nCost = FineWood:x\n"))
+            {
+                Assert.Contains("costs FineWood 2, Bronze 2, Resin 4 at forge", mistaken.Run("print"));
+            }
             using var game = new Game();
             Assert.Contains("costs FineWood 5, Resin 1 at forge", game.Run("set 4 - Crafting/Cost = FineWood:5, Resin:1", "print"));
             var printed = game.Run("set 4 - Crafting/Cost = FineWood:x", "set 4 - Crafting/Cost = Moonstone:1", "print");

@@ -85,11 +85,11 @@ namespace Tests
         public void The_ping_key_pings_where_the_view_points()
         {
             using var game = new Game();
-            game.Run("equip", "hold Block", "frames 20");
+            game.Run("set 2 - Pinging/Ping delay = 15", "equip", "hold Block", "frames 20");
             Assert.Contains("[ping] 0.0 33.8 35.0", game.Run("press Mouse2", "frames 1"));
             Assert.DoesNotContain("[ping]", game.Run("press Mouse2", "frames 1"));
 
-            var water = game.Run("look -1 180", "frames 100", "press Mouse2", "frames 1");
+            var water = game.Run("set 2 - Pinging/Ping delay = 2", "look -1 180", "frames 100", "press Mouse2", "frames 1");
             Assert.Matches(@"\[ping\] -?0.0 (30.0|29.9) -2\d\d\.\d", water);
             var hill = Game.Line(game.Run("look -3 90", "frames 100", "press Mouse2", "frames 1"), "[ping]").Split(' ');
             Assert.True(float.Parse(hill[2], CultureInfo.InvariantCulture) > 30.5f && float.Parse(hill[1], CultureInfo.InvariantCulture) > 5f);
@@ -139,6 +139,10 @@ namespace Tests
             Assert.Contains("behind the player", behind);
             Assert.Contains("body: shown", behind);
             Assert.Contains("fov 18.10", behind);
+            var turnedOff = game.Run("let Block", "frames 30", "set 1 - Looking/Look from your eyes = true", "hold Block", "frames 30",
+                "set 1 - Looking/Look from your eyes = false", "frames 30", "print");
+            Assert.Contains("behind the player", turnedOff);
+            Assert.Contains("body: shown", turnedOff);
         }
 
         [Fact]

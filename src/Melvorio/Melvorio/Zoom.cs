@@ -322,7 +322,7 @@ namespace Spyglass
             "Default", "static_solid", "Default_small", "piece",
             "piece_nonsolid", "terrain", "character", "vehicle",
         };
-        private static float _lastPing = -10f;
+        private static float _lastPing = float.NegativeInfinity;
 
         private static void Ping()
         {
@@ -629,7 +629,7 @@ namespace Spyglass
 
                 if (_blend >= EyeFrom && Plugin.LookFromEyes.Value)
                     HideBody();
-                else if (_blend < EyeFrom)
+                else
                     ShowBody();
             }
 

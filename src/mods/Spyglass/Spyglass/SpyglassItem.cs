@@ -40,7 +40,7 @@ namespace Spyglass
 
             GameObject forgePrefab = scene.GetPrefab("forge");
             CraftingStation forge = forgePrefab != null ? forgePrefab.GetComponent<CraftingStation>() : null;
-            _recipe = Content.Recipe(Prefab, forge, 1, 1, null, Plugin.Cost.Value, Plugin.Log, null, false, null, db);
+            _recipe = Content.Recipe(Prefab, forge, 1, 1, Costs.Parse((string)Plugin.Cost.DefaultValue, null, true), Plugin.Cost.Value, Plugin.Log, null, false, null, db);
             ApplyRecipeSettings();
             Plugin.Synced.NeedsServer(_recipe);
         }
