@@ -362,7 +362,7 @@ namespace Spyglass
                 Line(pixels, size, root, tip, 1.6f, 0.9f);
             }
 
-            Dot(pixels, size, at + new Vector2(1.5f, -1.5f), radius * 1.05f, new Color32(10, 12, CrackSteps, 150));
+            Dot(pixels, size, at + new Vector2(1.5f, -1.5f), radius * 1.05f, new Color32(10, 12, 16, 150));
             Dot(pixels, size, at, radius, new Color32(245, 248, 250, 235));
         }
 
@@ -531,7 +531,7 @@ namespace Spyglass
         private static void Line(Color32[] pixels, int size, Vector2 from, Vector2 to, float width, float strength = 1f)
         {
             Stroke(pixels, size, from + new Vector2(1.5f, -1.5f), to + new Vector2(1.5f, -1.5f), width,
-                new Color32(10, 12, CrackSteps, (byte)(150f * strength)));
+                new Color32(10, 12, 16, (byte)(150f * strength)));
             Stroke(pixels, size, from, to, width,
                 new Color32(238, 242, 246, (byte)(215f * strength)));
         }
