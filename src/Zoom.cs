@@ -63,7 +63,7 @@ namespace Spyglass
 
         /// Free to zoom when not attached, or when attached to a ship, a
         /// chair or a helm.
-        private static bool Seated(Player p)
+        private static bool FreeToZoom(Player p)
         {
             if (!p.IsAttached())
                 return true;
@@ -196,7 +196,7 @@ namespace Spyglass
 
             _messageAt = 0f;
 
-            ((Character)Player.m_localPlayer).Message(MessageHud.MessageType.TopLeft,
+            Player.m_localPlayer.Message(MessageHud.MessageType.TopLeft,
                 Nick.Shared.Translations.T("melvorio_spyglass_magnification", _magnification.ToString("0.#")));
         }
 
@@ -345,7 +345,7 @@ namespace Spyglass
             if (!FindTarget(new Ray(cam.transform.position, cam.transform.forward),
                     me, Plugin.PingRange.Value, out var point))
             {
-                ((Character)me).Message(MessageHud.MessageType.TopLeft, Nick.Shared.Translations.T("melvorio_spyglass_noping"));
+                me.Message(MessageHud.MessageType.TopLeft, Nick.Shared.Translations.T("melvorio_spyglass_noping"));
                 return;
             }
 
@@ -448,7 +448,7 @@ namespace Spyglass
             // Only the inventory's change event refreshes an open panel's
             // durability.
             if (Mathf.FloorToInt(before) != Mathf.FloorToInt(item.m_durability))
-                ((Humanoid)Player.m_localPlayer).GetInventory().m_onChanged?.Invoke();
+                Player.m_localPlayer.GetInventory().m_onChanged?.Invoke();
 
             if (item.m_durability <= 0f)
                 Sound.Play(Plugin.BreakSound.Value, 1f, 1f);
@@ -476,7 +476,7 @@ namespace Spyglass
             if (Hidden.Count > 0 || Player.m_localPlayer == null)
                 return;
 
-            var visual = ((Character)Player.m_localPlayer).GetVisual();
+            var visual = Player.m_localPlayer.GetVisual();
             if (visual == null)
                 return;
 
@@ -573,7 +573,7 @@ namespace Spyglass
                 if (want && item != null && item.m_durability <= 0f)
                 {
                     if (!_brokenShown)
-                        ((Character)__instance).Message(
+                        __instance.Message(
                             MessageHud.MessageType.Center, Nick.Shared.Translations.T("melvorio_spyglass_broken"));
                     _brokenShown = true;
                     want = false;
@@ -589,7 +589,7 @@ namespace Spyglass
                 // anything but a seat or a ship.
                 _raised = want &&
                     !__instance.InPlaceMode() &&
-                    Seated(__instance) &&
+                    FreeToZoom(__instance) &&
                     !__instance.InCutscene();
 
                 // No running with the scope up on a gamepad.
@@ -646,8 +646,7 @@ namespace Spyglass
                 if (_camera == null)
                     return;
 
-                var eased = Mathf.SmoothStep(0f, 1f, _blend);
-                var zoomed = Mathf.Lerp(__instance.m_fov, ZoomedFov(__instance.m_fov), eased);
+                var zoomed = Mathf.Lerp(__instance.m_fov, ZoomedFov(__instance.m_fov), Eased);
                 _camera.fieldOfView = zoomed;
 
                 // The sky camera keeps the same view.
@@ -670,7 +669,7 @@ namespace Spyglass
                 // over-the-shoulder framing, at the eye itself some of the
                 // camera is inside the skull.
                 var eyes = me.m_eye.position + me.m_eye.forward * 0.12f;
-                pos = Vector3.Lerp(pos, eyes, Mathf.SmoothStep(0f, 1f, _blend));
+                pos = Vector3.Lerp(pos, eyes, Eased);
             }
         }
 
@@ -735,17 +734,17 @@ namespace Spyglass
                 aim = Mathf.Clamp(-look * AimOfLook, -MaxAim, MaxAim) * weight;
 
                 var head = animator.GetBoneTransform(HumanBodyBones.Head);
-                var chest = animator.GetBoneTransform(HumanBodyBones.Hips);
+                var hips = animator.GetBoneTransform(HumanBodyBones.Hips);
                 headAt = head != null ? head.position : Vector3.zero;
 
-                if (head == null || chest == null)
+                if (head == null || hips == null)
                     return false;
 
                 // The chain from the hips up to the head.
                 var torso = new List<Transform>();
-                for (var bone = head; bone != null && bone != chest; bone = bone.parent)
+                for (var bone = head; bone != null && bone != hips; bone = bone.parent)
                     torso.Add(bone);
-                if (torso.Count == 0 || torso[torso.Count - 1].parent != chest)
+                if (torso.Count == 0 || torso[torso.Count - 1].parent != hips)
                     return false;
                 torso.Reverse();
 
@@ -769,8 +768,8 @@ namespace Spyglass
                 // Walk the rotation up from the hips, so each bone's world
                 // rotation includes the changes made below it.
                 var axis = who.transform.right;
-                var at = chest.position;
-                var rotation = chest.rotation;
+                var at = hips.position;
+                var rotation = hips.rotation;
                 foreach (var bone in torso)
                 {
                     at += rotation * Vector3.Scale(bone.localPosition, bone.parent.lossyScale);
@@ -868,8 +867,6 @@ namespace Spyglass
                 if (hand == null || right == null || eye == null)
                     return;
 
-                var body = who.transform;
-
                 if (!Torso(who, arm, animator, eye, weight,
                         out var tilt, out var aim, out var head))
                     return;
@@ -966,12 +963,10 @@ namespace Spyglass
                 if (hand == null || right == null)
                     return;
 
-                var body = who.transform;
-
                 // Turned about the hand that grips it, by the aim kept in
                 // the IK pass.
-                var couple = Quaternion.AngleAxis(arm.Aim, arm.Facing * Vector3.right) * arm.Facing;
-                var cradle = CharacterAnimEvent_OnAnimatorIK.Aim(couple, right.transform);
+                var gaze = Quaternion.AngleAxis(arm.Aim, arm.Facing * Vector3.right) * arm.Facing;
+                var cradle = CharacterAnimEvent_OnAnimatorIK.Aim(gaze, right.transform);
 
                 var weight = mine ? Eased : Mathf.SmoothStep(0f, 1f, arm.Blend);
                 hand.rotation = Quaternion.Slerp(Quaternion.identity, cradle, weight) * hand.rotation;
