@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using BepInEx.Logging;
 using HarmonyLib;
 using UnityEngine;
 
@@ -48,9 +47,8 @@ namespace Spyglass
         public static void ApplyRecipeSettings()
         {
             if (_recipe == null) return;
-            ManualLogSource log = Plugin.Log;
-            Costs.Apply(_recipe, Plugin.Cost.Value, log);
-            Costs.ApplyStation(_recipe, Plugin.Station.Value, log);
+            Costs.Apply(_recipe, Plugin.Cost.Value, Plugin.Log);
+            Costs.ApplyStation(_recipe, Plugin.Station.Value, Plugin.Log);
         }
 
         public static void ApplyDurability()

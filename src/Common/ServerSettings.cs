@@ -109,7 +109,7 @@ namespace LandeNo.Shared
         {
             var desc = entry.Description;
             if (desc == null || ReferenceEquals(desc, ConfigDescription.Empty)) return;
-            var tags = (object[])desc.Tags ?? new object[0];
+            var tags = desc.Tags ?? new object[0];
             if (tags.Any(IsManagerAttributes)) return;
             try
             {
@@ -534,21 +534,21 @@ namespace LandeNo.Shared
             try
             {
                 if (!IsServer) return;
-                var uid = rpc.GetSocket()?.GetHostName() ?? "";
+                var hostName = rpc.GetSocket()?.GetHostName() ?? "";
                 var player = ZNet.instance.GetPeers().FirstOrDefault(p => p.m_rpc == rpc);
                 var section = pkg.ReadString();
                 var key = pkg.ReadString();
                 var text = pkg.ReadString();
-                if (!ZNet.instance.IsAdmin(uid))
+                if (!ZNet.instance.IsAdmin(hostName))
                 {
-                    _log?.LogWarning((player?.m_playerName ?? uid) + " tried to change " + section + "/" + key + " but isn't on the admin list");
+                    _log?.LogWarning((player?.m_playerName ?? hostName) + " tried to change " + section + "/" + key + " but isn't on the admin list");
                     if (_entries.Count > 0) rpc.Invoke(_dSend, Values());
                     return;
                 }
                 var entry = _entries.FirstOrDefault(x => x.Definition.Section == section && x.Definition.Key == key);
                 if (entry == null) return;
                 entry.BoxedValue = TomlTypeConverter.ConvertToValue(text, entry.SettingType);
-                _log?.LogInfo("Admin " + (player?.m_playerName ?? uid) + " set " + section + "/" + key + " = " + text);
+                _log?.LogInfo("Admin " + (player?.m_playerName ?? hostName) + " set " + section + "/" + key + " = " + text);
             }
             catch (Exception x) { _log?.LogWarning("Could not take an admin's change: " + x.Message); }
         }
