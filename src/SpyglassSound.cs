@@ -60,36 +60,35 @@ namespace Spyglass
                     Object.DontDestroyOnLoad(_holder);
                 }
 
-                // Instantiated under an inactive holder so none of the ZSFX's (or the copied ZNetViews')
-                // Awake runs on it.
+                // Instantiated under an inactive holder so none of the ZSFX's Awake runs on it yet, and
+                // the copied ZNetViews kept from the network until it is let go and they wake.
                 bool wasForceDisabled = ZNetView.m_forceDisableInit;
                 ZNetView.m_forceDisableInit = true;
-                GameObject sound;
                 try
                 {
-                    sound = Object.Instantiate(prefab, _holder.transform);
+                    GameObject sound = Object.Instantiate(prefab, _holder.transform);
+
+                    // The sound's own volume, turned down (and pitched) as the settings say. Its loudness
+                    // range along with it, or it would still be as loud close as far away.
+                    float amount = Mathf.Clamp01(Plugin.SoundVolume.Value) * volume;
+                    foreach (ZSFX sfx in sound.GetComponentsInChildren<ZSFX>(true))
+                    {
+                        sfx.m_minPitch *= pitch;
+                        sfx.m_maxPitch *= pitch;
+                        sfx.m_minVol *= amount;
+                        sfx.m_maxVol *= amount;
+                    }
+
+                    // Where it plays.
+                    sound.transform.SetPositionAndRotation(position, Quaternion.identity);
+
+                    // The ZSFXs destroy their own GameObject when they finish, wherever they are.
+                    sound.transform.SetParent(null, true);
                 }
                 finally
                 {
                     ZNetView.m_forceDisableInit = wasForceDisabled;
                 }
-
-                // The sound's own volume, turned down (and pitched) as the settings say. Its loudness
-                // range along with it, or it would still be as loud close as far away.
-                float amount = Mathf.Clamp01(Plugin.SoundVolume.Value) * volume;
-                foreach (ZSFX sfx in sound.GetComponentsInChildren<ZSFX>(true))
-                {
-                    sfx.m_minPitch *= pitch;
-                    sfx.m_maxPitch *= pitch;
-                    sfx.m_minVol *= amount;
-                    sfx.m_maxVol *= amount;
-                }
-
-                // Where it plays.
-                sound.transform.SetPositionAndRotation(position, Quaternion.identity);
-
-                // The ZSFXs destroy their own GameObject when they finish, wherever they are.
-                sound.transform.SetParent(null, true);
             }
             catch (System.Exception e)
             {

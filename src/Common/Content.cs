@@ -111,9 +111,9 @@ namespace Spyglass
                     {
                         db.m_StatusEffects.RemoveAll(e => e == null || e.name == effect.name);
                         db.m_StatusEffects.Add(effect);
+                        // Taken over for removal back at teardown.
+                        if (!OurEffects.Contains(effect)) OurEffects.Add(effect);
                     }
-                    // Taken over for removal back at teardown.
-                    if (!OurEffects.Contains(effect)) OurEffects.Add(effect);
                 }
             }
         }
