@@ -64,11 +64,14 @@ namespace Example
             }) { IsBackground = true }.Start();
             while (host.Running && !lines.IsCompleted)
             {
-                while (lines.TryTake(out var line))
+                while (host.Running && lines.TryTake(out var line))
                 {
                     host.Run(line);
                 }
-                host.Frames(1);
+                if (host.Running)
+                {
+                    host.Frames(1);
+                }
             }
             host.Quit();
         }

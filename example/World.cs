@@ -93,7 +93,7 @@ namespace Example
             Chair = new GameObject("chair", typeof(Chair));
             Chair.transform.position = new Vector3(20f, Height(20f, 0f), 0f);
             Ship = new GameObject("karve", typeof(ShipControlls));
-            Ship.transform.position = new Vector3(0f, 30.5f, -60f);
+            Ship.transform.position = new Vector3(0f, 30.5f, -150f);
             Bed = new GameObject("bed", typeof(Bed));
             Bed.transform.position = new Vector3(-10f, Height(-10f, 0f), 0f);
 
